@@ -70,7 +70,7 @@ public class LoginWindow : Window
             // succeeded.
             Ui.Try(() =>
             {
-                Session.User = Session.Service.CreateUser(_username.Text, _displayName.Text, _password.Password, UserRole.Admin);
+                Session.User = Session.Service.CreateUser(_username.Text, _displayName.Text, _password.Password, UserRole.Manager);
                 DialogResult = true;
             });
             return;

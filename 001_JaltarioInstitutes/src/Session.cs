@@ -21,5 +21,5 @@ public static class Session
     /// <summary>
     /// Throws when no user is signed in; only call after the login dialog has succeeded.
     /// </summary>
-    public static bool IsManager => User!.Role == UserRole.مدير;
+    public static bool IsManager => User!.Role == UserRole.Manager;
 }

@@ -17,7 +17,7 @@ public static class StudentDialogs
 
     public static readonly Option<CostBearer>[] Bearers =
     {
-        new(CostBearer.Both,    "حسب النسب (المعهد والمدرس)"),
+        new(CostBearer.Proportional, "حسب النسب (المعهد والمدرس)"),
         new(CostBearer.Institute, "المعهد كاملاً"),
         new(CostBearer.Teacher, "المدرس كاملاً"),
     };
@@ -148,7 +148,7 @@ public static class StudentDialogs
                 // Editing an instalment only refreshes the summary, so the user's amount is kept
                 // and a mismatch with the net is reported.
                 amt.TextChanged += (_, _) => UpdateSummary();
-                var label = Ui.Text(n == 1 ? "الدفعة" : $"القسط {i + 1}", 13, color: "Muted");
+                var label = Ui.Text(n == 1 ? "الدفعة" : $"القسط {i + 1}", 13, brush: "Muted");
                 label.Width = 70;
                 var row = Ui.Row(label, date, amt);
                 row.Margin = new Thickness(0, 0, 0, 6);
@@ -232,7 +232,7 @@ public static class StudentDialogs
         d.AddNote("أدخل المبلغ المدفوع لكل مادة. اترك الحقل فارغاً للمادة التي لم يُدفع لها.", "Muted");
 
         var inputs = new List<(EnrollmentRow Row, ReceiptLineKind Kind, TextBox Box)>();
-        var total = Ui.Text("", 16, bold: true, color: "Primary");
+        var total = Ui.Text("", 16, bold: true, brush: "Primary");
 
         void Add(EnrollmentRow row, ReceiptLineKind kind, string label)
         {
@@ -243,7 +243,7 @@ public static class StudentDialogs
 
         foreach (var row in rows)
         {
-            var termination = row.Status == EnrollmentStatus.Terminated ? " (دين بعد الانسحاب)" : "";
+            var termination = row.Status == EnrollmentStatus.Withdrawn ? " (دين بعد الانسحاب)" : "";
             if (row.IsMonthly && row.Status == EnrollmentStatus.Active)
             {
                 // الشهور المفتوحة تُدفع مقدماً متى شاء ولي الأمر.
@@ -259,7 +259,7 @@ public static class StudentDialogs
                     + $"   |   المتبقي {Ui.M(row.Remaining)}"
                     + (row.Overdue > 0 ? $"   |   المتأخر {Ui.M(row.Overdue)}" : ""));
             // A terminated subscription's unpaid registration fee is not offered for collection.
-            if (row.FeeRemaining > 0 && row.Status != EnrollmentStatus.Terminated)
+            if (row.FeeRemaining > 0 && row.Status != EnrollmentStatus.Withdrawn)
                 Add(row, ReceiptLineKind.RegistrationFee,
                     $"رسم تسجيل {row.Subject}   |   المتبقي {Ui.M(row.FeeRemaining)}");
         }

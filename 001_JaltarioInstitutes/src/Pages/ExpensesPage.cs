@@ -51,7 +51,7 @@ public class ExpensesPage : UserControl
     private void Add()
     {
         var form = new FormDialog("مصروف جديد");
-        var category = form.AddCombo("التصنيف", Svc.GetExpenseCategories());
+        var category = form.AddCombo("التصنيف", Svc.GetExpenseCategories(), nameof(ExpenseCategory.Name));
         var amount = form.AddMoney("المبلغ");
         var date = form.AddDate("التاريخ");
         var note = form.AddText("البيان");

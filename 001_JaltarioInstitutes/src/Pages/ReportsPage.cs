@@ -31,13 +31,13 @@ public class ReportsPage : UserControl
             Ui.Col("ملغى", nameof(ReceiptRow.VoidReason), 150));
 
         _debtors = Ui.Grid(
-            Ui.Col("الطالب", nameof(StudentDebt.Student)),
-            Ui.Col("الهاتف", nameof(StudentDebt.Phone), 130, "\u200E{0}"),
-            Ui.Col("المادة", nameof(StudentDebt.Subject), 230),
-            Ui.Col("المدرس", nameof(StudentDebt.Teacher), 160),
-            Ui.MoneyCol("المتبقي", nameof(StudentDebt.Remaining)),
-            Ui.MoneyCol("المتأخر", nameof(StudentDebt.Overdue)),
-            Ui.DateCol("القسط القادم", nameof(StudentDebt.NextDueDate), 115));
+            Ui.Col("الطالب", nameof(DebtorRow.Student)),
+            Ui.Col("الهاتف", nameof(DebtorRow.Phone), 130, "\u200E{0}"),
+            Ui.Col("المادة", nameof(DebtorRow.Subject), 230),
+            Ui.Col("المدرس", nameof(DebtorRow.Teacher), 160),
+            Ui.MoneyCol("المتبقي", nameof(DebtorRow.Remaining)),
+            Ui.MoneyCol("المتأخر", nameof(DebtorRow.Overdue)),
+            Ui.DateCol("القسط القادم", nameof(DebtorRow.NextDueDate), 115));
 
         // التقرير المالي
         var financeTab = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };

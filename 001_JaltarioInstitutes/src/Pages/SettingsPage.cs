@@ -104,7 +104,7 @@ public class SettingsPage : UserControl
 
     private static void AddField(Panel panel, string label, Control control)
     {
-        var title = Ui.Text(label, 13, brushKey: "Muted");
+        var title = Ui.Text(label, 13, brush: "Muted");
         title.Margin = new Thickness(0, 0, 0, 4);
         panel.Children.Add(title);
         control.Margin = new Thickness(0, 0, 0, 12);
@@ -115,7 +115,7 @@ public class SettingsPage : UserControl
     private static UIElement BuildBackupTab()
     {
         var license = Session.License;
-        var status = Ui.Text("", 14, bold: true, brushKey: "Primary");
+        var status = Ui.Text("", 14, bold: true, brush: "Primary");
         // A LastBackupUtc equal to default means nothing has been uploaded yet. Any other value is
         // stored as UTC and shown in local time.
         void Status()
@@ -126,7 +126,7 @@ public class SettingsPage : UserControl
         }
         Status();
 
-        var busy = Ui.Text("", 13, brushKey: "Muted");
+        var busy = Ui.Text("", 13, brush: "Muted");
         var buttons = new List<Button>();
         // Disables every backup button while one operation runs, so a second upload or restore
         // cannot start on top of it. The finally block restores the buttons and refreshes the
@@ -198,7 +198,7 @@ public class SettingsPage : UserControl
         var panel = new StackPanel { Margin = new Thickness(0, 12, 0, 0), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
         var card = new StackPanel();
         card.Children.Add(status);
-        var note = Ui.Text("يرفع البرنامج نسخة مشفّرة إلى السيرفر تلقائياً مرة كل يوم عند توفر الإنترنت. النسخة لا تُفتح إلا بترخيص هذا المعهد.", 13, brushKey: "Muted");
+        var note = Ui.Text("يرفع البرنامج نسخة مشفّرة إلى السيرفر تلقائياً مرة كل يوم عند توفر الإنترنت. النسخة لا تُفتح إلا بترخيص هذا المعهد.", 13, brush: "Muted");
         note.Margin = new Thickness(0, 6, 0, 14);
         card.Children.Add(note);
         var row = new WrapPanel();
@@ -221,14 +221,14 @@ public class SettingsPage : UserControl
         var display = form.AddText("الاسم الظاهر");
         var username = form.AddText("اسم المستخدم");
         var password = form.AddPassword("كلمة المرور");
-        var role = form.AddCombo("الصلاحية", ["محاسب", "مدير"]);
+        var role = form.AddCombo("الصلاحية", new[] { "محاسب", "مدير" });
         form.AddNote("المحاسب يقبض ويصرف ويطبع. الخصم والتسوية وإلغاء الوصولات وشطب الديون للمدير فقط.");
 
         // The user list reloads only when the dialog reports success. Index 1 of the role combo is
         // the manager role, and anything else becomes Accountant.
         if (form.Run(() => Ui.Try(() => Svc.CreateUser(
             username.Text, display.Text, password.Password,
-            role.SelectedIndex == 1 ? UserRole.Admin : UserRole.Accountant, Session.User)))) LoadUsers();
+            role.SelectedIndex == 1 ? UserRole.Manager : UserRole.Accountant, Session.User)))) LoadUsers();
     }
 
     private void ChangePassword(int userId, string displayName)

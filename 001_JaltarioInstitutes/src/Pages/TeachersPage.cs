@@ -157,7 +157,7 @@ public class TeachersPage : UserControl
     private void Pay()
     {
         if (SelectedTeacher is not { } t) { Ui.Error("اختر مدرساً أولاً."); return; }
-        var f = new FormDialog($"صرف للمدرس {t.Name}", submit: "صرف");
+        var f = new FormDialog($"صرف للمدرس {t.Name}", okText: "صرف");
         f.AddNote($"الرصيد الحالي: {Ui.M(t.Balance)}", t.Balance < 0 ? "Danger" : "Primary");
         var amount = f.AddMoney("المبلغ");
         var date = f.AddDate("التاريخ");
@@ -182,7 +182,7 @@ public class TeachersPage : UserControl
     private void Adjust()
     {
         if (SelectedTeacher is not { } t) { Ui.Error("اختر مدرساً أولاً."); return; }
-        var f = new FormDialog($"تعديل رصيد {t.Name}", submit: "تنفيذ");
+        var f = new FormDialog($"تعديل رصيد {t.Name}", okText: "تنفيذ");
         var direction = f.AddCombo("نوع التعديل", new[] { "إضافة إلى الرصيد", "خصم من الرصيد" });
         var amount = f.AddMoney("المبلغ");
         var reason = f.AddText("السبب", multiline: true);
@@ -210,7 +210,7 @@ public class TeachersPage : UserControl
             : new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         // A payout made today would push the start to tomorrow, so it is clamped to today.
         if (defaultFrom > DateTime.Today) defaultFrom = DateTime.Today;
-        var f = new FormDialog("قائمة حساب " + t.Name, submit: "إنشاء ملف Excel");
+        var f = new FormDialog("قائمة حساب " + t.Name, okText: "إنشاء ملف Excel");
         var kind = f.AddCombo("محتوى القائمة", new[] { "الحساب الكامل (مجموع ما دفعه كل طالب)", "فترة محددة" });
         var from = f.AddDate("من تاريخ", defaultFrom);
         var to = f.AddDate("إلى تاريخ", DateTime.Today);

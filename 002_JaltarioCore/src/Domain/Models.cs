@@ -268,6 +268,9 @@ public class User
 
     public string RoleName => Role == UserRole.Manager ? "مدير" : "محاسب";
     public string StateName => IsActive ? "فعّال" : "موقوف";
+
+    /// <summary>Grids and the Excel export show a user by this name.</summary>
+    public override string ToString() => DisplayName;
 }
 
 public class AuditEntry
@@ -275,6 +278,7 @@ public class AuditEntry
     public int Id { get; set; }
     public DateTime At { get; set; }
     public int UserId { get; set; }
+    public User User { get; set; } = null!;
     public string Action { get; set; } = "";
     public string Details { get; set; } = "";
 }

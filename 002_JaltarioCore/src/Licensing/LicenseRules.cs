@@ -8,7 +8,8 @@ public enum LicenseStatus
     ClockTampered,
     OfflineExpired,
     SubscriptionExpired,
-    Rejected
+    Rejected,
+    NewerVersion
 }
 
 public static class LicenseRules

@@ -26,3 +26,9 @@ public record EnrollmentRow(
     public long Overdue => Account.OverdueAmount;
     public long FeeRemaining => Account.RegistrationFeeRemaining;
 }
+
+/// <summary>شهر محتسب في اشتراك شهري وما سُدد منه.</summary>
+public record MonthlyChargeRow(DateTime Month, long Amount, long PaidPortion)
+{
+    public bool IsPaid => PaidPortion >= Amount;
+}

@@ -10,3 +10,8 @@ public record ReceiptRow(
 /// <summary>سطر مادة في طباعة الإيصال.</summary>
 public record ReceiptPrintLine(
     string Subject, string Kind, long Amount, long RemainingAfter);
+
+/// <summary>وصل قبض جاهز للطباعة.</summary>
+public record ReceiptPrint(
+    int Id, int Number, DateTime Date, string Student, long Total, string? Note,
+    string User, bool IsVoided, IReadOnlyList<ReceiptPrintLine> Lines);

@@ -49,3 +49,38 @@ public record PeriodReport(
         TuitionReceived - TuitionRefunded - TeacherSharesAccrued +
         RegistrationFeesReceived - RegistrationFeesRefunded - Expenses;
 }
+
+/// <summary>An expense as the expenses page lists it.</summary>
+public record ExpenseRow(
+    int Id, DateTime Date, string Category, long Amount, string? Note,
+    string User, bool IsVoided, string? VoidReason);
+
+/// <summary>The dashboard's figures: today, this month so far, and where things stand now.</summary>
+public record DashboardSummary(
+    PeriodReport Today, PeriodReport Month,
+    int ActiveStudents, int ActiveEnrollments,
+    long TotalRemaining, long TotalOverdue,
+    long OwedToTeachers, long TeachersOweInstitute);
+
+/// <summary>One enrolment on a teacher's account sheet: what its student paid in the period.</summary>
+public record TeacherSheetRow(
+    int EnrollmentId, string Student, string Subject, string StatusName,
+    long Paid, long Remaining, int RemainingInstallments, long TeacherShare);
+
+/// <summary>One payout the teacher received in the period, as a positive amount.</summary>
+public record TeacherPayoutRow(int Id, DateTime Date, long Amount, string? Note);
+
+/// <summary>A teacher's account sheet for a period.</summary>
+public record TeacherSheet(
+    string Teacher, DateTime From, DateTime To,
+    IReadOnlyList<TeacherSheetRow> Students, IReadOnlyList<TeacherPayoutRow> Payouts,
+    long PreviousBalance, long OtherMovements)
+{
+    public long TotalPaid => Students.Sum(s => s.Paid);
+    public long TotalRemaining => Students.Sum(s => s.Remaining);
+    public long TotalShare => Students.Sum(s => s.TeacherShare);
+    public long TotalReceived => Payouts.Sum(p => p.Amount);
+
+    /// <summary>The balance at the end of the period: shares, plus what came before and other movements, less payouts.</summary>
+    public long FinalAmount => TotalShare + PreviousBalance + OtherMovements - TotalReceived;
+}
