@@ -22,6 +22,17 @@ internal sealed class TestDb : IDisposable
             Manager = Service.CreateUser("manager", "المدير", "secret", UserRole.Manager);
     }
 
+    /// <summary>A teacher and one subject of theirs, saved as the teachers page saves them.</summary>
+    public Subject Subject(bool monthly = false, long price = 100000, decimal percent = 40, long fee = 0, string name = "رياضيات")
+    {
+        var teacher = Service.SaveTeacher(new Teacher { Name = "مدرس " + name }, Manager);
+        return Service.SaveSubject(new Subject
+        {
+            Name = name, TeacherId = teacher.Id, IsMonthly = monthly, DefaultPrice = price,
+            DefaultTeacherPercent = percent, DefaultRegistrationFee = fee
+        }, Manager);
+    }
+
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
