@@ -33,6 +33,37 @@ internal sealed class TestDb : IDisposable
         }, Manager);
     }
 
+    public Student Student(string name = "علي") => Service.SaveStudent(new Student { Name = name }, Manager);
+
+    /// <summary>A lump sum at the subject's price, by the given instalments (days from today; one due today when none).</summary>
+    public Enrollment LumpSum(Student student, Subject subject, long discount = 0, long fee = 0, params (int Days, long Amount)[] plan)
+        => Service.Enroll(new EnrollRequest(student.Id, subject.Id, subject.DefaultPrice, discount, CostBearer.Proportional,
+            subject.DefaultTeacherPercent, fee, DateTime.Today,
+            (plan.Length == 0 ? [(0, subject.DefaultPrice - discount)] : plan)
+                .Select(p => new InstallmentPlan(DateTime.Today.AddDays(p.Days), p.Amount)).ToList()), Manager);
+
+    /// <summary>A monthly enrolment at the subject's price that started the given months ago.</summary>
+    public Enrollment Monthly(Student student, Subject subject, int monthsAgo = 0, long? firstMonth = null)
+        => Service.Enroll(new EnrollRequest(student.Id, subject.Id, subject.DefaultPrice, 0, CostBearer.Proportional,
+            subject.DefaultTeacherPercent, 0, DateTime.Today.AddMonths(-monthsAgo), [], firstMonth), Manager);
+
+    /// <summary>A receipt as the payment dialog sends it: a tuition line and a fee line where each is above zero.</summary>
+    public Receipt Pay(Enrollment e, long tuition, long fee = 0, DateTime? date = null)
+    {
+        var lines = new List<PaymentLine>();
+        if (tuition > 0) lines.Add(new PaymentLine(e.Id, ReceiptLineKind.Tuition, tuition));
+        if (fee > 0) lines.Add(new PaymentLine(e.Id, ReceiptLineKind.RegistrationFee, fee));
+        return Service.ReceivePayment(e.StudentId, date ?? DateTime.Now, lines, null, Manager);
+    }
+
+    public EnrollmentRow Row(Enrollment e) => Service.GetStudentEnrollments(e.StudentId).Single(r => r.EnrollmentId == e.Id);
+
+    public long TeacherTotal(int teacherId)
+    {
+        using var db = Factory.Create();
+        return db.TeacherTransactions.Where(x => x.TeacherId == teacherId).Select(x => x.Amount).ToList().Sum();
+    }
+
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
