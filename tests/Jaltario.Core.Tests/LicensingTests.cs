@@ -84,6 +84,22 @@ public class LicensingTests
     }
 
     [Fact]
+    public void OfflineClockOnlyMovesForwardAndOnlyTheOldServerIsMoved()
+    {
+        var seen = new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc);
+        var (client, store, _) = Client(new LicenseState { ActivationKey = "KEY", ServerUrl = "https://OLD.example", LastSeenUtc = seen },
+            () => Json(Refusal));
+
+        client.Touch(seen.AddDays(-3));
+        client.ReplaceServer("https://other.example", "https://new.example");
+        Assert.Equal(0, store.Saves);
+        client.Touch(seen.AddDays(1));
+        client.ReplaceServer("https://old.example", "https://new.example");
+
+        Assert.Equal((seen.AddDays(1), "https://new.example", 2), (store.State.LastSeenUtc, store.State.ServerUrl, store.Saves));
+    }
+
+    [Fact]
     public void EvaluateChecksInOrderAndTheFirstFailureWins()
     {
         var now = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
