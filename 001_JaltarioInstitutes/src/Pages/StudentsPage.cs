@@ -33,11 +33,12 @@ public class StudentsPage : UserControl
             Ui.Button("تعديل", () => { if (SelectedStudent() is { } s) Edit(s); }, "SecondaryButton"),
             Ui.Button("اشتراك جديد", () => { if (SelectedStudent() is { } s && StudentDialogs.Enroll(s.Id)) Reload(s.Id); }, "SecondaryButton"),
             Ui.Button("وصل قبض", Pay, "AccentButton"));
-        var enrollmentButtons = Ui.Row(Ui.Text("اشتراكات الطالب", 15, true),
+        var caption = Ui.Text("اشتراكات الطالب", 15, true);
+        caption.Margin = new Thickness(0, 0, 16, 0);
+        var enrollmentButtons = Ui.Row(caption,
             Ui.Button("الأقساط", ShowInstallments, "SecondaryButton"),
             Ui.Button("انسحاب", Withdraw, "DangerButton"));
         enrollmentButtons.Margin = new Thickness(0, 12, 0, 10);
-        ((FrameworkElement)enrollmentButtons.Children[0]).Margin = new Thickness(0, 0, 16, 0);
 
         var root = new Grid();
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
