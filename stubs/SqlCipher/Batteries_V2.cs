@@ -1,7 +1,9 @@
 // STAND-IN: replaces the SQLCipher bundle (SQLitePCLRaw.bundle_e_sqlcipher), which no registry here
 // serves. Microsoft.Data.Sqlite calls SQLitePCL.Batteries_V2.Init() by name; this one points
-// SQLitePCLRaw's plain sqlite3 provider at the system's SQLCipher library (Debian's libsqlcipher0),
-// so "Password=" keys the file and sqlcipher_export works as with the real bundle.
+// SQLitePCLRaw's plain sqlite3 provider at the system's SQLCipher library: sqlcipher.dll on Windows
+// (beside the program or on PATH), else libsqlcipher.so.0 (Debian's libsqlcipher0), so "Password="
+// keys the file and sqlcipher_export works as with the real bundle.
+using System;
 using System.Runtime.InteropServices;
 
 namespace SQLitePCL;
@@ -20,7 +22,8 @@ public static class Batteries_V2
             if (_done)
                 return;
             NativeLibrary.SetDllImportResolver(typeof(SQLite3Provider_sqlite3).Assembly,
-                (_, _, _) => NativeLibrary.Load("libsqlcipher.so.0"));
+                (_, _, _) => NativeLibrary.Load(
+                    OperatingSystem.IsWindows() ? "sqlcipher.dll" : "libsqlcipher.so.0"));
             raw.SetProvider(new SQLite3Provider_sqlite3());
             _done = true;
         }
