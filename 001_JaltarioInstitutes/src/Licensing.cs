@@ -128,20 +128,23 @@ public static class Licensing
         var licensePassword = Session.License.BackupPassword();
         if (!DatabaseBackup.IsValid(backupFile, licensePassword))
             return "الملف ليس نسخة احتياطية صالحة لهذا الترخيص.";
+        var pending = PendingRestorePath(Session.Factory.DbPath);
+        var ready = false;
         try
         {
-            var pending = PendingRestorePath(Session.Factory.DbPath);
             // Re-encrypts from the licence password to the local database key, writing to the side
             // file so the live database is untouched.
             DatabaseBackup.Export(backupFile, licensePassword, pending, Session.DbKey);
-            // The output is checked again before it is accepted; an invalid side file is left in
-            // place and still applied at next start.
-            return DatabaseBackup.IsValid(pending, Session.DbKey) ? null : "تعذر تجهيز النسخة للاسترجاع.";
+            // The output is checked again before it is accepted; an invalid or partial side file is
+            // removed below so it is never applied at next start.
+            ready = DatabaseBackup.IsValid(pending, Session.DbKey);
+            return ready ? null : "تعذر تجهيز النسخة للاسترجاع.";
         }
         catch (Exception ex) when (ex is SqliteException or IOException)
         {
             return "تعذر الاسترجاع: " + ex.Message;
         }
+        finally { if (!ready) try { File.Delete(pending); } catch (IOException) { } }
     }
 
     static string PendingRestorePath(string dbPath) => dbPath + ".new";

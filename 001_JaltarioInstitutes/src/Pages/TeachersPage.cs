@@ -124,14 +124,14 @@ public class TeachersPage : UserControl
 
     private void EditSubject(SubjectRow? existing)
     {
-        var teachers = Svc.GetTeachers(true);
-        // A subject needs a teacher, and the combo lists only GetTeachers(true). With none, the
-        // form would have nothing to select.
+        // The subject's own teacher stays in the list even when inactive, so editing keeps it.
+        var teachers = Svc.GetTeachers(false).Where(t => t.IsActive || t.Id == existing?.TeacherId).ToList();
+        // A subject needs a teacher, and the combo lists only active teachers besides its own.
+        // With none, the form would have nothing to select.
         if (teachers.Count == 0) { Ui.Error("أضف مدرساً أولاً."); return; }
         var f = new FormDialog(existing == null ? "مادة جديدة" : "تعديل المادة");
         var name = f.AddText("اسم المادة", existing?.Name);
-        // When the subject's teacher is not in the list passed in, the initial selection is null.
-        // The save lambda then casts SelectedItem directly.
+        // A new subject starts on the first teacher; the save lambda casts SelectedItem directly.
         var teacher = f.AddCombo("المدرس", teachers, nameof(Teacher.Name), teachers.FirstOrDefault(t => t.Id == existing?.TeacherId));
         var monthly = f.AddCheck("اشتراك شهري: لا مبلغ كلي، قسط كل شهر حتى يوقفه المدير", existing?.IsMonthly ?? false);
         var price = f.AddMoney("السعر الكلي، أو القسط الشهري للمادة الشهرية", existing?.DefaultPrice ?? 0);
