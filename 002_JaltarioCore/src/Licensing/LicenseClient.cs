@@ -249,10 +249,12 @@ public class LicenseClient
                 return false;
             }
 
-            // The target is created only after a success status, so an error response never
-            // overwrites an existing file.
-            await using var target = File.Create(targetPath);
-            await response.Content.CopyToAsync(target, ct);
+            // The body goes to a side file that replaces the target only once complete, so an
+            // error response or a broken download never overwrites an existing file.
+            var partial = targetPath + ".part";
+            await using (var target = File.Create(partial))
+                await response.Content.CopyToAsync(target, ct);
+            File.Move(partial, targetPath, overwrite: true);
             return true;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
