@@ -124,10 +124,9 @@ public class TeachersPage : UserControl
 
     private void EditSubject(SubjectRow? existing)
     {
-        // The subject's own teacher stays in the list even when inactive, so editing keeps it.
         var teachers = Svc.GetTeachers(false).Where(t => t.IsActive || t.Id == existing?.TeacherId).ToList();
-        // A subject needs a teacher, and the combo lists only active teachers besides its own.
-        // With none, the form would have nothing to select.
+        // A subject needs a teacher, and the combo lists the active ones plus the subject's own,
+        // so editing keeps it even when inactive. With none, the form would have nothing to select.
         if (teachers.Count == 0) { Ui.Error("أضف مدرساً أولاً."); return; }
         var f = new FormDialog(existing == null ? "مادة جديدة" : "تعديل المادة");
         var name = f.AddText("اسم المادة", existing?.Name);
