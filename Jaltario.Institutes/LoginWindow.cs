@@ -47,7 +47,7 @@ public class LoginWindow : Window
         content.Children.Add(submit);
         Content = content;
         // Focus starts on the first visible field, which is the display name only on first run.
-        Loaded += (_, _) => (_firstRun ? (UIElement)_displayName : _username).Focus();
+        Loaded += (_, _) => (_firstRun ? _displayName : _username).Focus();
     }
 
     static void AddField(StackPanel panel, string label, Control control)
