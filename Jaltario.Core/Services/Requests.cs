@@ -3,9 +3,9 @@ using Jaltario.Core.Domain;
 namespace Jaltario.Core.Services;
 
 /// <summary>
-/// ONE installment: due date + amount (piastres). The amount is an explicit
-/// per-installment value — never derived as Net / count (integer dropping loses
-/// the EGP).
+/// ONE installment: due date + amount (whole dinars). The amount is an explicit
+/// per-installment value — never derived as Net / count (integer division drops
+/// the remainder).
 /// </summary>
 public record InstallmentPlan(DateTime DueDate, long Amount);
 
@@ -31,6 +31,6 @@ public record EnrollRequest(
 
 /// <summary>
 /// ONE recorded payment: WHICH enrollment's account it belongs to, the charge
-/// kind (ReceiptLineKind), and the piastres.
+/// kind (ReceiptLineKind), and the amount in whole dinars.
 /// </summary>
 public record PaymentLine(int EnrollmentId, ReceiptLineKind Kind, long Amount);

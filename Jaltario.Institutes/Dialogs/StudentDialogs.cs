@@ -127,8 +127,7 @@ public static class StudentDialogs
             // A discount larger than the price gives zero rather than a negative amount to split.
             var net = Math.Max(0, p - disc);
             // The combo's items are in order 1 to 6 payments, so the selected index plus one is
-            // the instalment count. The count combo is created with no selection, so this assumes
-            // some later code selects an item before the plan is built.
+            // the instalment count. AddCombo preselects the first item, so the count is at least 1.
             var n = count.SelectedIndex + 1;
             var each = net / n;
             // Round each instalment down to a whole thousand once it reaches 1000, so the plan
